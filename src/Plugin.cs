@@ -21,6 +21,7 @@ namespace ZalnoRix
         private Dictionary<int, int> kjellaSuitVariants = new Dictionary<int, int>();
         private Dictionary<PlayerControllerB, List<GameObject>> partsByPlayer = new Dictionary<PlayerControllerB, List<GameObject>>();
         private Dictionary<PlayerControllerB, int> builtSuitId = new Dictionary<PlayerControllerB, int>();
+        private Dictionary<GameObject, Mesh> meshByPart = new Dictionary<GameObject, Mesh>();
         /// <summary>
         /// One look per variant, shared by every player wearing that variant. It is destroyed only
         /// by ResetForNewRound.
@@ -48,8 +49,9 @@ namespace ZalnoRix
             if (round == null)
             {
                 // ResetForNewRound nulls currentRound, so this teardown runs only once after the
-                // round object goes away.
-                if (currentRound != null) ResetForNewRound();
+                // round object goes away. The round it holds is destroyed and compares equal to
+                // null, so only the reference is tested.
+                if ((object)currentRound != null) ResetForNewRound();
                 return;
             }
 
@@ -179,7 +181,7 @@ namespace ZalnoRix
         {
             GameObject obj = CreatePart("KJELLA_TORSO_BELLY", torso);
             obj.transform.localPosition = new Vector3(0f, 0.015f, -0.015f);
-            obj.AddComponent<MeshFilter>().sharedMesh = CreateTorsoBellyMesh();
+            obj.AddComponent<MeshFilter>().sharedMesh = meshByPart[obj] = CreateTorsoBellyMesh();
             MeshRenderer r = obj.AddComponent<MeshRenderer>();
             // Uses the flat-colour material when no belly image loaded.
             r.sharedMaterial = lookBeingBuilt.Belly != null ? lookBeingBuilt.Belly : lookBeingBuilt.Fat;
@@ -290,7 +292,7 @@ namespace ZalnoRix
         {
             GameObject obj = CreatePart("KJELLA_HIPS_BUTT", torso);
             obj.transform.localPosition = new Vector3(0f, -0.19f, -0.015f);
-            obj.AddComponent<MeshFilter>().sharedMesh = CreateHipsButtMesh();
+            obj.AddComponent<MeshFilter>().sharedMesh = meshByPart[obj] = CreateHipsButtMesh();
             SetupRenderer(obj.AddComponent<MeshRenderer>());
         }
 
@@ -553,12 +555,15 @@ namespace ZalnoRix
 
             foreach (GameObject part in parts)
             {
+                // Each part owns a freshly generated mesh, kept beside it so that it is destroyed
+                // even when the part already went with its player. Materials are shared per
+                // variant and are left alone here.
+                if (meshByPart.TryGetValue(part, out Mesh mesh))
+                {
+                    Destroy(mesh);
+                    meshByPart.Remove(part);
+                }
                 if (part == null) continue;
-                // Each part owns a freshly generated mesh, so the mesh is destroyed with it.
-                // Materials are shared per variant and are left alone here.
-                MeshFilter filter = part.GetComponent<MeshFilter>();
-                if (filter != null && filter.sharedMesh != null)
-                    Destroy(filter.sharedMesh);
                 Destroy(part);
             }
             partsByPlayer.Remove(player);
