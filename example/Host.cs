@@ -16,7 +16,7 @@ public class Host
         "commands: round NAME,NAME,... | join PLAYER SUITID | suit PLAYER SUITID | leave PLAYER | endround | quit";
 
     private readonly GameObject loader;
-    private GameObject roundObject;
+    private StartOfRound round;
 
     public readonly Dictionary<string, PlayerControllerB> Players = new Dictionary<string, PlayerControllerB>();
 
@@ -66,7 +66,7 @@ public class Host
                 Players[args[0]].isPlayerControlled = false;
                 return true;
             case "endround" when args.Length == 0:
-                UnityEngine.Object.Destroy(roundObject);
+                UnityEngine.Object.Destroy(round?.gameObject);
                 return true;
             default:
                 return false;
@@ -75,9 +75,8 @@ public class Host
 
     private void NewRound(string[] names)
     {
-        UnityEngine.Object.Destroy(roundObject);
-        roundObject = new GameObject("StartOfRound");
-        StartOfRound round = roundObject.AddComponent<StartOfRound>();
+        UnityEngine.Object.Destroy(round?.gameObject);
+        round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         round.unlockablesList = new UnlockablesList();
         foreach (string name in names)
             round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = name });
@@ -109,8 +108,8 @@ public class Host
         lod1.sharedMaterial = suit;
 
         Players[name] = player;
-        if (roundObject != null)
-            roundObject.GetComponent<StartOfRound>().allPlayerScripts = Players.Values.ToArray();
+        if (round != null)
+            round.allPlayerScripts = Players.Values.ToArray();
     }
 
     private static Transform Child(string name, Transform parent)
