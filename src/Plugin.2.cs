@@ -18,6 +18,8 @@ namespace ZalnoRix
         private readonly Dictionary<PlayerControllerB, List<GameObject>> partsByPlayer =
             new Dictionary<PlayerControllerB, List<GameObject>>();
 
+        private readonly Dictionary<GameObject, Mesh> meshByPart = new Dictionary<GameObject, Mesh>();
+
         private PlayerControllerB playerBeingBuilt;
 
         private Material kjellaFatMaterial;
@@ -44,8 +46,9 @@ namespace ZalnoRix
             if (round == null)
             {
                 // Resets only once after the round disappears, because the reset clears
-                // currentRound.
-                if (currentRound != null)
+                // currentRound. The round it holds is destroyed and compares equal to null, so
+                // only the reference is tested.
+                if ((object)currentRound != null)
                     ResetForNewRound();
 
                 return;
@@ -194,7 +197,7 @@ namespace ZalnoRix
 
             part.transform.localPosition = new Vector3(0.000f, 0.015f, -0.015f);
 
-            part.AddComponent<MeshFilter>().sharedMesh = CreateTorsoBellyMesh();
+            part.AddComponent<MeshFilter>().sharedMesh = meshByPart[part] = CreateTorsoBellyMesh();
 
             MeshRenderer renderer = part.AddComponent<MeshRenderer>();
 
@@ -311,7 +314,7 @@ namespace ZalnoRix
 
             part.transform.localPosition = new Vector3(0.000f, -0.190f, -0.015f);
 
-            part.AddComponent<MeshFilter>().sharedMesh = CreateHipsButtMesh();
+            part.AddComponent<MeshFilter>().sharedMesh = meshByPart[part] = CreateHipsButtMesh();
             SetupRenderer(part.AddComponent<MeshRenderer>());
         }
 
@@ -632,15 +635,17 @@ namespace ZalnoRix
 
             foreach (GameObject part in parts)
             {
+                // Each part owns its own generated mesh, and destroying the GameObject does not
+                // free it. The mesh is kept beside the part, so it is destroyed even when the part
+                // already went with its player. The shared materials are kept until a reset.
+                if (meshByPart.TryGetValue(part, out Mesh mesh))
+                {
+                    Destroy(mesh);
+                    meshByPart.Remove(part);
+                }
+
                 if (part == null)
                     continue;
-
-                MeshFilter filter = part.GetComponent<MeshFilter>();
-
-                // Each part owns its own generated mesh, and destroying the GameObject does not
-                // free it. The shared materials are kept until a reset.
-                if (filter != null && filter.sharedMesh != null)
-                    Destroy(filter.sharedMesh);
 
                 Destroy(part);
             }
