@@ -194,7 +194,7 @@ namespace ZalnoRix
             // Each row is one ring, top to bottom. Column 0 is the ring's local Y, column 1 its
             // half-width on X, column 2 its depth on the negative-Z side and column 3 its depth on
             // the positive-Z side.
-            float[,] R = new float[,]
+            float[,] rings = new float[,]
             {
                 { 0.36f, 0.27f, 0.18f, 0.17f },
                 { 0.31f, 0.29f, 0.19f, 0.20f },
@@ -219,7 +219,7 @@ namespace ZalnoRix
                 { -0.555f, 0.19f, 0.10f, 0.13f }
             };
 
-            int count = R.GetLength(0);
+            int count = rings.GetLength(0);
             int segments = 48;
             List<Vector3> v = new List<Vector3>();
             List<int> t = new List<int>();
@@ -227,48 +227,48 @@ namespace ZalnoRix
 
             for (int j = 0; j < count; j++)
             {
-                float z = R[j, 0];
-                float height = R[j, 1];
-                float radius = R[j, 2];
-                float backScale = R[j, 3];
+                float ringY = rings[j, 0];
+                float halfWidth = rings[j, 1];
+                float backDepth = rings[j, 2];
+                float frontDepth = rings[j, 3];
 
                 for (int i = 0; i < segments; i++)
                 {
                     float angle = (float)i / segments * Mathf.PI * 2f;
                     float sinAngle = Mathf.Sin(angle);
-                    float y = Mathf.Cos(angle) * height;
-                    float outward = z;
-                    float forward;
+                    float x = Mathf.Cos(angle) * halfWidth;
+                    float y = ringY;
+                    float z;
 
                     if (sinAngle >= 0f)
                     {
                         // An exponent below 1 fills out the positive-Z side beyond a plain
-                        // half-ellipse. At 90 degrees sin is 1, so forward equals column 3, e.g.
+                        // half-ellipse. At 90 degrees sin is 1, so z equals column 3, e.g.
                         // 0.44 for the ring at Y -0.09.
-                        forward = Mathf.Pow(sinAngle, 0.78f) * backScale;
+                        z = Mathf.Pow(sinAngle, 0.78f) * frontDepth;
 
                         // The weight is sin(pi * t) over Y -0.12 to -0.50, peaking at Y -0.31.
                         // There, at 90 degrees, the ring point drops 0.07 to Y -0.38 and moves
                         // 0.01 further out on Z.
-                        if (z <= -0.12f && z >= -0.50f)
+                        if (ringY <= -0.12f && ringY >= -0.50f)
                         {
-                            float hipGeometry =
-                                Mathf.InverseLerp(-0.12f, -0.50f, z);
-                            float shoulderBalance =
-                                Mathf.Max(0f, Mathf.Sin(hipGeometry * Mathf.PI));
-                            float curvedBack = Mathf.Pow(sinAngle, 3.4f);
+                            float zoneMask =
+                                Mathf.InverseLerp(-0.12f, -0.50f, ringY);
+                            float center =
+                                Mathf.Max(0f, Mathf.Sin(zoneMask * Mathf.PI));
+                            float frontGate = Mathf.Pow(sinAngle, 3.4f);
 
-                            outward -=
-                                shoulderBalance * curvedBack * 0.070f;
-                            forward += shoulderBalance * curvedBack * 0.010f;
+                            y -=
+                                center * frontGate * 0.070f;
+                            z += center * frontGate * 0.010f;
                         }
                     }
                     else
                     {
-                        forward = sinAngle * radius;
+                        z = sinAngle * backDepth;
                     }
 
-                    v.Add(new Vector3(y, outward, forward));
+                    v.Add(new Vector3(x, y, z));
 
                     // Segments 0 to 24 cover the positive-Z half, so u runs from 1 down to 0
                     // across it. The other half always samples the texture's middle column.
@@ -284,7 +284,7 @@ namespace ZalnoRix
             }
 
             ConnectRings(t, count, segments);
-            CloseRingMesh(v, t, uv, R, count, segments, 0.010f, 0.025f);
+            CloseRingMesh(v, t, uv, rings, count, segments, 0.010f, 0.025f);
             return FinishMesh("KJELLA_TORSO_BELLY_218", v, t, uv);
         }
 
@@ -298,7 +298,7 @@ namespace ZalnoRix
 
         Mesh CreateHipsButtMesh()
         {
-            float[,] R = new float[,]
+            float[,] rings = new float[,]
             {
                 { 0.24f, 0.31f, 0.10f, 0.23f },
                 { 0.19f, 0.335f, 0.10f, 0.29f },
@@ -312,7 +312,7 @@ namespace ZalnoRix
                 { -0.21f, 0.355f, 0.075f, 0.39f },
                 { -0.26f, 0.335f, 0.070f, 0.31f }
             };
-            int count = R.GetLength(0);
+            int count = rings.GetLength(0);
             int segments = 48;
             List<Vector3> v = new List<Vector3>();
             List<int> t = new List<int>();
@@ -320,45 +320,45 @@ namespace ZalnoRix
 
             for (int j = 0; j < count; j++)
             {
-                float z = R[j, 0];
-                float height = R[j, 1];
-                float radius = R[j, 2];
-                float backScale = R[j, 3];
+                float ringY = rings[j, 0];
+                float halfWidth = rings[j, 1];
+                float frontDepth = rings[j, 2];
+                float backDepth = rings[j, 3];
                 for (int i = 0; i < segments; i++)
                 {
                     float angle = (float)i / segments * Mathf.PI * 2f;
                     float sinAngle = Mathf.Sin(angle);
-                    float y = Mathf.Cos(angle) * height;
-                    float outward = z;
-                    float forward;
+                    float x = Mathf.Cos(angle) * halfWidth;
+                    float y = ringY;
+                    float z;
                     if (sinAngle >= 0f)
                     {
-                        forward = Mathf.Pow(sinAngle, 0.90f) * radius;
+                        z = Mathf.Pow(sinAngle, 0.90f) * frontDepth;
                     }
                     else
                     {
                         // In this table the columns swap roles: column 2 gives the positive-Z
                         // depth and column 3 the negative-Z depth, which exponent 0.58 fills out.
-                        forward = -Mathf.Pow(-sinAngle, 0.58f) * backScale;
+                        z = -Mathf.Pow(-sinAngle, 0.58f) * backDepth;
 
-                        if (z <= 0.080f && z >= -0.220f)
+                        if (ringY <= 0.080f && ringY >= -0.220f)
                         {
                             // The extra bulge is at most 0.008, reached at Y -0.07, midway between
                             // 0.08 and -0.22.
-                            float build = Mathf.InverseLerp(0.080f, -0.220f, z);
-                            float smooth = Mathf.Max(0f, Mathf.Sin(build * Mathf.PI));
-                            forward -= smooth * Mathf.Pow(-sinAngle, 1.4f) * 0.008f;
+                            float zoneMask = Mathf.InverseLerp(0.080f, -0.220f, ringY);
+                            float center = Mathf.Max(0f, Mathf.Sin(zoneMask * Mathf.PI));
+                            z -= center * Mathf.Pow(-sinAngle, 1.4f) * 0.008f;
                         }
                     }
 
-                    v.Add(new Vector3(y, outward, forward));
+                    v.Add(new Vector3(x, y, z));
                     // Unlike the torso, u wraps once around the ring and v rises from the top ring
                     // to the bottom ring.
                     uv.Add(new Vector2((float)i / segments, (float)j / (count - 1)));
                 }
             }
             ConnectRings(t, count, segments);
-            CloseRingMesh(v, t, uv, R, count, segments, -0.010f, -0.020f);
+            CloseRingMesh(v, t, uv, rings, count, segments, -0.010f, -0.020f);
             return FinishMesh("KJELLA_HIPS_BUTT_ROUNDED", v, t, uv);
         }
 
