@@ -29,10 +29,10 @@ namespace ZalnoRix
         private Dictionary<int, VariantLook> looksByVariant = new Dictionary<int, VariantLook>();
         private sealed class VariantLook
         {
-            public UnityEngine.Material Fat;
-            public UnityEngine.Material Belly;
-            public UnityEngine.Texture2D FlatTexture;
-            public UnityEngine.Texture2D BellyTexture;
+            public Material Fat;
+            public Material Belly;
+            public Texture2D FlatTexture;
+            public Texture2D BellyTexture;
         }
         void Awake()
         {
