@@ -252,53 +252,53 @@ namespace ZalnoRix
 
             for (int ring = 0; ring < ringCount; ring++)
             {
-                float x = rings[ring, 0];
-                float width = rings[ring, 1];
-                float chestDepth = rings[ring, 2];
-                float stomachBulge = rings[ring, 3];
+                float ringY = rings[ring, 0];
+                float halfWidth = rings[ring, 1];
+                float backDepth = rings[ring, 2];
+                float frontDepth = rings[ring, 3];
 
                 for (int i = 0; i < 48; i++)
                 {
                     float angle = i / 48f * Mathf.PI * 2f;
                     float side = Mathf.Sin(angle);
 
-                    float y = Mathf.Cos(angle) * width;
-                    float height = x;
+                    float x = Mathf.Cos(angle) * halfWidth;
+                    float y = ringY;
                     float z;
 
                     if (side >= 0f)
                     {
                         // Better stomach/sides dome.
-                        z = Mathf.Pow(side, 0.78f) * stomachBulge;
+                        z = Mathf.Pow(side, 0.78f) * frontDepth;
 
                         // Extra stomach projection at the KJELLA-suit belly area.
-                        if (x <= -0.12f && x >= -0.50f)
+                        if (ringY <= -0.12f && ringY >= -0.50f)
                         {
-                            // Worked example: at x = -0.31, zoneMask = 0.5 and center = 1. At the
-                            // very front, where side = 1, the vertex drops 0.07 and moves out
+                            // Worked example: at ringY = -0.31, zoneMask = 0.5 and center = 1. At
+                            // the very front, where side = 1, the vertex drops 0.07 and moves out
                             // 0.01. The extra shift fades to zero at both edges of the zone and
                             // toward the sides.
-                            float zoneMask = Mathf.InverseLerp(-0.12f, -0.50f, x);
+                            float zoneMask = Mathf.InverseLerp(-0.12f, -0.50f, ringY);
                             float center = Mathf.Max(0f, Mathf.Sin(zoneMask * Mathf.PI));
                             float frontGate = Mathf.Pow(side, 3.4f);
 
-                            height -= center * frontGate * 0.070f;
+                            y -= center * frontGate * 0.070f;
                             z += center * frontGate * 0.010f;
                         }
                     }
                     else
                     {
-                        z = side * chestDepth;
+                        z = side * backDepth;
                     }
 
-                    v.Add(new Vector3(y, height, z));
+                    v.Add(new Vector3(x, y, z));
 
                     // Across the front half, u runs from 1 at i = 0 to 0 at i = 24, so the picture
                     // spans the bulge. The back half samples a single column at 0.5. v is 1 at the
                     // top ring and 0 at the bottom ring.
                     float u = i <= (48 / 2) ? (1f - 2f * i / 48f) : 0.5f;
-                    float vvv = 1f - (float)ring / (float)(ringCount - 1);
-                    uv.Add(new Vector2(u, vvv));
+                    float vv = 1f - (float)ring / (ringCount - 1);
+                    uv.Add(new Vector2(u, vv));
                 }
             }
 
@@ -319,9 +319,9 @@ namespace ZalnoRix
         }
 
         /// <summary>
-        /// Same layout as the belly, but the second value in each ring is the height. Here the
-        /// negative-z side is the rounded rear, and it is pushed out a little more between x = 0.08
-        /// and x = -0.22.
+        /// Same layout as the belly, but the depth columns swap sides. Here the negative-z side is
+        /// the rounded rear, and it is pushed out a little more between ringY = 0.08 and
+        /// ringY = -0.22.
         /// </summary>
         private Mesh CreateHipsButtMesh()
         {
@@ -348,30 +348,30 @@ namespace ZalnoRix
 
             for (int ring = 0; ring < ringCount; ring++)
             {
-                float x = rings[ring, 0];
-                float width = rings[ring, 1];
-                float backDepth = rings[ring, 2];
-                float rearBulge = rings[ring, 3];
+                float ringY = rings[ring, 0];
+                float halfWidth = rings[ring, 1];
+                float frontDepth = rings[ring, 2];
+                float backDepth = rings[ring, 3];
 
                 for (int i = 0; i < 48; i++)
                 {
                     float angle = i / 48f * Mathf.PI * 2f;
                     float side = Mathf.Sin(angle);
 
-                    float y = Mathf.Cos(angle) * width;
+                    float x = Mathf.Cos(angle) * halfWidth;
                     float z;
 
                     if (side >= 0f)
                     {
-                        z = Mathf.Pow(side, 0.90f) * backDepth;
+                        z = Mathf.Pow(side, 0.90f) * frontDepth;
                     }
                     else
                     {
-                        z = -Mathf.Pow(-side, 0.58f) * rearBulge;
+                        z = -Mathf.Pow(-side, 0.58f) * backDepth;
 
-                        if (x <= 0.08f && x >= -0.22f)
+                        if (ringY <= 0.08f && ringY >= -0.22f)
                         {
-                            float zoneMask = Mathf.InverseLerp(0.08f, -0.22f, x);
+                            float zoneMask = Mathf.InverseLerp(0.08f, -0.22f, ringY);
                             float center = Mathf.Max(0f, Mathf.Sin(zoneMask * Mathf.PI));
                             z -= center * Mathf.Pow(-side, 1.4f) * 0.008f;
                         }
@@ -379,8 +379,8 @@ namespace ZalnoRix
 
                     // The ring height goes into the Y component here, which matches the belly
                     // mesh.
-                    v.Add(new Vector3(y, x, z));
-                    uv.Add(new Vector2(i / 48f, (float)ring / (float)(ringCount - 1)));
+                    v.Add(new Vector3(x, ringY, z));
+                    uv.Add(new Vector2(i / 48f, (float)ring / (ringCount - 1)));
                 }
             }
 
