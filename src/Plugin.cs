@@ -247,9 +247,9 @@ namespace ZalnoRix
                         // 0.44 for the ring at Y -0.09.
                         z = Mathf.Pow(sinAngle, 0.78f) * frontDepth;
 
-                        // The weight is sin(pi * t) over Y -0.12 to -0.50, peaking at Y -0.31.
-                        // There, at 90 degrees, the ring point drops 0.07 to Y -0.38 and moves
-                        // 0.01 further out on Z.
+                        // The weight, center, is sin(pi * zoneMask) over Y -0.12 to -0.50,
+                        // peaking at Y -0.31. There, at 90 degrees, the ring point drops 0.07 to
+                        // Y -0.38 and moves 0.01 further out on Z.
                         if (ringY <= -0.12f && ringY >= -0.50f)
                         {
                             float zoneMask =
@@ -329,7 +329,6 @@ namespace ZalnoRix
                     float angle = (float)i / segments * Mathf.PI * 2f;
                     float sinAngle = Mathf.Sin(angle);
                     float x = Mathf.Cos(angle) * halfWidth;
-                    float y = ringY;
                     float z;
                     if (sinAngle >= 0f)
                     {
@@ -351,7 +350,7 @@ namespace ZalnoRix
                         }
                     }
 
-                    v.Add(new Vector3(x, y, z));
+                    v.Add(new Vector3(x, ringY, z));
                     // Unlike the torso, u wraps once around the ring and v rises from the top ring
                     // to the bottom ring.
                     uv.Add(new Vector2((float)i / segments, (float)j / (count - 1)));
